@@ -91,7 +91,7 @@ public class RobosimUpdate
                 yield break;
             }
 
-            var p1 = Path.Combine(Launch.veltanorPath, p.path);
+            var p1 = Path.Combine(Launch.robobuilderPath, p.path);
             if (!File.Exists(p1) || Utils.GetMD5HashFromFile(p1) != p.md51)
             {
                 patchs.Add(p);
@@ -321,7 +321,7 @@ public class RobosimUpdate
             Directory.CreateDirectory(backDir);
             foreach (var p in fileList.Values)
             {
-                var destPath = Path.Combine(Launch.veltanorPath, p.path);
+                var destPath = Path.Combine(Launch.robobuilderPath, p.path);
                 var sourcePath = Path.Combine(tempDir, p.path);
                 var backupPath = Path.Combine(backDir, p.path);
 
@@ -369,7 +369,7 @@ public class RobosimUpdate
                !string.IsNullOrWhiteSpace(patch.md51) &&
                !string.IsNullOrWhiteSpace(patch.md52) &&
                patch.size >= 0 &&
-               IsInsideDirectory(Launch.veltanorPath, patch.path) &&
+               IsInsideDirectory(Launch.robobuilderPath, patch.path) &&
                IsInsideDirectory(Path.Combine(Application.persistentDataPath, "Temp"), patch.path);
     }
 
@@ -409,7 +409,7 @@ public class RobosimUpdate
     {
         foreach (var relativePath in copiedFiles)
         {
-            var destPath = Path.Combine(Launch.veltanorPath, relativePath);
+            var destPath = Path.Combine(Launch.robobuilderPath, relativePath);
             var backupFilePath = Path.Combine(backupPath, relativePath);
 
             try

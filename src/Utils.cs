@@ -26,7 +26,7 @@ public class Utils
 
     public static void WriteScoreLog(byte[] log)
     {
-        WriteLogFile(Application.persistentDataPath + "/Temp\\" + DateTime.Now.ToString("yyyy_MM_dd HH_mm_ss") + "sc.log",
+        WriteLogFile(Application.persistentDataPath + "/Temp/" + DateTime.Now.ToString("yyyy_MM_dd HH_mm_ss") + "sc.log",
             log);
     }
 
