@@ -131,7 +131,7 @@ public class Launch : Translatable
 
         robosimUpdate = new RobosimUpdate();
 
-        UnityWebRequest request = UnityWebRequest.Get(updateUrl);
+        using UnityWebRequest request = UnityWebRequest.Get(updateUrl);
         yield return request.SendWebRequest();
         if (!string.IsNullOrEmpty(request.error))
         {

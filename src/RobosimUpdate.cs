@@ -43,7 +43,7 @@ public class RobosimUpdate
             yield break;
         }
 
-        var request = UnityWebRequest.Get(versionJson.filesUrl);
+        using var request = UnityWebRequest.Get(versionJson.filesUrl);
         yield return request.SendWebRequest();
         if (!string.IsNullOrEmpty(request.error))
         {
@@ -197,7 +197,7 @@ public class RobosimUpdate
         }
 
         byte[] buffer;
-        var request = UnityWebRequest.Get(url);
+        using var request = UnityWebRequest.Get(url);
         request.SendWebRequest();
         while (!request.isDone)
         {

@@ -18,7 +18,7 @@ public class Utils
         if (File.Exists(logPath))
         {
             var ext = Path.GetExtension(logPath);
-            logPath = dirPath + "/" + Path.GetFileNameWithoutExtension(logName) + "(1)" + ext;
+            logPath = GetPath(dirPath + "/" + Path.GetFileNameWithoutExtension(logName) + "(1)" + ext);
         }
 
         File.WriteAllBytes(logPath, log);
@@ -83,7 +83,7 @@ public class Utils
     {
         try
         {
-            var file = new FileStream(fileName, FileMode.Open);
+            var file = new FileStream(fileName, FileMode.Open, FileAccess.Read);
             var output = new MD5CryptoServiceProvider().ComputeHash(file);
             file.Close();
             var sb = new StringBuilder();
@@ -155,7 +155,7 @@ public class Utils
 
     public static byte[] String2ByteArray(string content, Encoding encode)
     {
-        return Encoding.UTF8.GetBytes(content);
+        return encode.GetBytes(content);
     }
 
     public static string HandleDataSize(long size)

@@ -106,6 +106,7 @@ public class PartsTests
         Assert.Equal("900150983cd24fb0d6963f7d28e17f72", Utils.GetMD5HashFromByte(Encoding.UTF8.GetBytes("abc")));
         Assert.Equal("", Utils.GetMD5HashFromFile(file + ".missing"));
         Assert.Equal("ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad", Utils.GetHCRSHA256("abc"));
+        Assert.Equal(new byte[] { 0x61, 0 }, Utils.String2ByteArray("a", Encoding.Unicode));
     }
 
     [Fact]

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequest
+    public class UnityWebRequest : IDisposable
     {
         private static readonly HttpClient client = new HttpClient();
         private readonly string url;
@@ -57,6 +57,11 @@ namespace UnityEngine.Networking
         public void Abort()
         {
             abort.Cancel();
+        }
+
+        public void Dispose()
+        {
+            Abort();
         }
 
         private async Task Receive()
