@@ -40,7 +40,7 @@ public class Launch : Translatable
     private RoboSimUpdate.RoboSimVersionJson updateVersion;
 
     private bool downloading = false;
-    private long lastDonloadSize;
+    private long lastDownloadSize;
     private long downloadSize;
     private float lastTime;
 
@@ -105,8 +105,8 @@ public class Launch : Translatable
             {
                 // Bytes per second, averaged over at least one second. Example: 3,000,000 bytes in
                 // 1.5 s shows 2,000,000/s. downloadSize is set by the progress callback.
-                float speed = (downloadSize - lastDonloadSize) / (time - lastTime);
-                lastDonloadSize = downloadSize;
+                float speed = (downloadSize - lastDownloadSize) / (time - lastTime);
+                lastDownloadSize = downloadSize;
                 lastTime = time;
                 speedText.text = Utils.HandleDataSize((long)speed) + "/s";
             }
@@ -340,7 +340,7 @@ public class Launch : Translatable
     
     private void ResetDownloadStats()
     {
-        lastDonloadSize = 0;
+        lastDownloadSize = 0;
         downloadSize = 0;
         lastTime = Time.realtimeSinceStartup;
     }

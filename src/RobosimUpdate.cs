@@ -53,10 +53,10 @@ public class RobosimUpdate
         }
 
         var d = request.downloadHandler.text;
-        RoboSimUpdateJson vjson;
+        RoboSimUpdateJson updateJson;
         try
         {
-            vjson = JsonUtility.FromJson<RoboSimUpdateJson>(d);
+            updateJson = JsonUtility.FromJson<RoboSimUpdateJson>(d);
         }
         catch (Exception e)
         {
@@ -66,14 +66,14 @@ public class RobosimUpdate
             yield break;
         }
 
-        if (vjson == null || string.IsNullOrWhiteSpace(vjson.host) || vjson.patchs == null)
+        if (updateJson == null || string.IsNullOrWhiteSpace(updateJson.host) || updateJson.patchs == null)
         {
             ErrAction("[2]" + T("server data err"));
             Utils.WriteLog("[2] patch manifest is invalid");
             yield break;
         }
 
-        var totalCount = vjson.patchs.Length;
+        var totalCount = updateJson.patchs.Length;
         Log(totalCount);
         var fileList = new Dictionary<string, UpdatePatch>();
         var errFile = "";
@@ -82,7 +82,7 @@ public class RobosimUpdate
         long totalLength = 0;
         long downloadedSize = 0;
         var patchs = new List<UpdatePatch>();
-        foreach (var p in vjson.patchs)
+        foreach (var p in updateJson.patchs)
         {
             if (!IsValidPatch(p))
             {
@@ -91,8 +91,8 @@ public class RobosimUpdate
                 yield break;
             }
 
-            var p1 = Path.Combine(Launch.robobuilderPath, p.path);
-            if (!File.Exists(p1) || Utils.GetMD5HashFromFile(p1) != p.md51)
+            var localPath = Path.Combine(Launch.robobuilderPath, p.path);
+            if (!File.Exists(localPath) || Utils.GetMD5HashFromFile(localPath) != p.md51)
             {
                 patchs.Add(p);
                 totalLength += p.size;
@@ -122,7 +122,7 @@ public class RobosimUpdate
         {
             var patch = patchs[i];
             if (!success || cancel) continue;
-            yield return mono.StartCoroutine(DownloadpatchAsync(vjson.host, patch, fileList, length =>
+            yield return mono.StartCoroutine(DownloadpatchAsync(updateJson.host, patch, fileList, length =>
             {
                 var currentBytes = length + downloadedSize;
                 ProgressAction(GetProgress(currentBytes, totalLength), Utils.HandleDataSize(currentBytes),
@@ -267,17 +267,17 @@ public class RobosimUpdate
 
     public static bool IsNewVersion(string local, string server)
     {
-        if (!TryParseVersion(local, out var d) || !TryParseVersion(server, out var b))
+        if (!TryParseVersion(local, out var localSegments) || !TryParseVersion(server, out var serverSegments))
             return false;
 
-        var len = Math.Min(d.Length, b.Length);
+        var len = Math.Min(localSegments.Length, serverSegments.Length);
         for (var i = 0; i < len; i++)
         {
-            if (d[i] < b[i]) return true;
-            if (d[i] > b[i]) return false;
+            if (localSegments[i] < serverSegments[i]) return true;
+            if (localSegments[i] > serverSegments[i]) return false;
         }
 
-        return d.Length < b.Length;
+        return localSegments.Length < serverSegments.Length;
     }
 
     public static bool TryParseVersion(string version, out int[] segments)

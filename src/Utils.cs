@@ -48,8 +48,8 @@ public class Utils
 
             if (File.Exists(logPath) && new FileInfo(logPath).Length > 10*1024*1024)
             {
-                var d = Application.persistentDataPath + "/err_log_backup.txt";
-                File.Copy(logPath, d, true);
+                var backupPath = Application.persistentDataPath + "/err_log_backup.txt";
+                File.Copy(logPath, backupPath, true);
                 File.Delete(logPath);
             }
 
