@@ -282,7 +282,6 @@ public class Launch : Translatable
     {
         // The final status stays visible for half a second before the launch.
         yield return new WaitForSeconds(0.5f);
-        string exePath = executablePath;
 
         try
         {
@@ -290,7 +289,7 @@ public class Launch : Translatable
             // file inside the bundle and not the .app folder.
             ProcessStartInfo startInfo = new ProcessStartInfo
             {
-                FileName = exePath,
+                FileName = executablePath,
                 UseShellExecute = false,
                 CreateNoWindow = true
             };

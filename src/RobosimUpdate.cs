@@ -52,11 +52,10 @@ public class RobosimUpdate
             yield break;
         }
 
-        var d = request.downloadHandler.text;
         RoboSimUpdateJson updateJson;
         try
         {
-            updateJson = JsonUtility.FromJson<RoboSimUpdateJson>(d);
+            updateJson = JsonUtility.FromJson<RoboSimUpdateJson>(request.downloadHandler.text);
         }
         catch (Exception e)
         {
