@@ -163,7 +163,7 @@ public class Utils
         var kb = 1024f;
         var m = kb*kb;
         var g = m*kb;
-        if (size <= 1024)
+        if (size <= kb)
             return size + "B";
         if (size < m)
             return (size/kb).ToString("f2") + "K";
