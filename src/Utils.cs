@@ -11,17 +11,10 @@ public class Utils
 {
     public static void WriteLogFile(string logPath, byte[] log)
     {
-        string logName = Path.GetFileName(logPath);
         string dirPath = Path.GetDirectoryName(logPath);
         if (!Directory.Exists(dirPath)) Directory.CreateDirectory(Path.GetDirectoryName(logPath));
 
-        if (File.Exists(logPath))
-        {
-            var ext = Path.GetExtension(logPath);
-            logPath = GetPath(dirPath + "/" + Path.GetFileNameWithoutExtension(logName) + "(1)" + ext);
-        }
-
-        File.WriteAllBytes(logPath, log);
+        File.WriteAllBytes(GetPath(logPath), log);
     }
 
     public static void WriteScoreLog(byte[] log)
